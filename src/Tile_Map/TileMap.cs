@@ -341,7 +341,7 @@ namespace Qwerty.Logic
                 }
 
                 // Lose condition
-                else if (players.Count == 0)
+                else if (!players.Contains(realPlayer))
                     hasLost = true;
             }
 
