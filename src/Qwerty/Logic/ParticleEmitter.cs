@@ -19,14 +19,14 @@ namespace Qwerty.Logic
             random = new Random(420);
         }
 
-        public void Spawn(Color color, int count, int minVeclocity, int maxVelocity, int minLifeTime, int maxLifeTime)
+        public void Spawn(Color color, int count, int minVelocity, int maxVelocity, int minLifeTime, int maxLifeTime)
         {
             for (int i = 0; i < count; i++)
             {
                 Vector2 direction = new Vector2(random.Next(40) - 20, random.Next(40) - 20);
                 direction.Normalize();
 
-                particles.Add(new Particle(color, position, direction, random.Next(minVeclocity, maxVelocity), random.Next(minLifeTime, maxLifeTime), minLifeTime));
+                particles.Add(new Particle(color, position, direction, random.Next(minVelocity, maxVelocity), random.Next(minLifeTime, maxLifeTime), minLifeTime));
             }
         }
 

@@ -87,8 +87,8 @@ namespace Qwerty.Logic
 
             public void Walk(Direction dir, TileMap tileMap)
             {
-                Vector2 tri = position + speeds[(int)dir] * 2;
-                Rectangle bCheck = new Rectangle((int)tri.X - 5, (int)tri.Y + 5, 8, 8);
+                Vector2 nextPosition = position + speeds[(int)dir] * 2;
+                Rectangle bCheck = new Rectangle((int)nextPosition.X - 5, (int)nextPosition.Y + 5, 8, 8);
 
                 bool stillWalking = true;
                 List<CollisionType> result = tileMap.GetCollision(bCheck);

@@ -262,10 +262,10 @@ namespace Qwerty.Logic
             // Check the collisions
             for (int i = 0; i < collisionTiles.Length; i++)
             {
-                Rectangle temp = new Rectangle((i % tilesWidth) * SpriteSize,
+                Rectangle tileRectangle = new Rectangle((i % tilesWidth) * SpriteSize,
                                                (i / tilesWidth) * SpriteSize, SpriteSize, SpriteSize);
 
-                if (rect.Intersects(temp)) {
+                if (rect.Intersects(tileRectangle)) {
                     CollisionType Type = (CollisionType)collisionTiles[i];
                     CollisionList.Add(Type);
                     if (Type == CollisionType.Hole) 
@@ -427,18 +427,18 @@ namespace Qwerty.Logic
 
             Vector2 position;
             Rectangle rectangle;
-            Vector2 viewport_size = new Vector2(spriteBatch.GraphicsDevice.Viewport.Width, spriteBatch.GraphicsDevice.Viewport.Height);
-            Vector2[] lps = new Vector2[3];
-            float[] lights_rad = new float[3];
-            for (int i = 0; i < lps.Length; i++)
+            Vector2 viewportSize = new Vector2(spriteBatch.GraphicsDevice.Viewport.Width, spriteBatch.GraphicsDevice.Viewport.Height);
+            Vector2[] lightPositions = new Vector2[3];
+            float[] lightRadii = new float[3];
+            for (int i = 0; i < lightPositions.Length; i++)
             {
                 if (i < lights.Count)
                 {
-                    lps[i] = new Vector2(lights[i].Position.X, lights[i].Position.Y) / viewport_size;
-                    lights_rad[i] = lights[i].Radius;
+                    lightPositions[i] = new Vector2(lights[i].Position.X, lights[i].Position.Y) / viewportSize;
+                    lightRadii[i] = lights[i].Radius;
                 }
                 else
-                    lps[i] = new Vector2(-1000, -1000);
+                    lightPositions[i] = new Vector2(-1000, -1000);
             }
 
             // -----------------------------------------------------------------------------
@@ -452,7 +452,7 @@ namespace Qwerty.Logic
             mrtEffect.Parameters["Projection"].SetValue(transform * world);
             mrtEffect.Parameters["NormalTexture"].SetValue(normalTexture);
             mrtEffect.Parameters["OcclusionTexture"].SetValue(occlusionTexture);
-            mrtEffect.Parameters["LightPositions"].SetValue(lps);
+            mrtEffect.Parameters["LightPositions"].SetValue(lightPositions);
 
             spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied,
                 SamplerState.PointWrap, null, null, mrtEffect, Matrix.Identity);
@@ -477,7 +477,7 @@ namespace Qwerty.Logic
             mrtEffectPlayer.Parameters["Projection"].SetValue(transform * world);
             mrtEffectPlayer.Parameters["NormalTexture"].SetValue(normalTexture);
             mrtEffectPlayer.Parameters["OcclusionTexture"].SetValue(occlusionTexture);
-            mrtEffectPlayer.Parameters["LightPositions"].SetValue(lps);
+            mrtEffectPlayer.Parameters["LightPositions"].SetValue(lightPositions);
 
             spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied,
                 SamplerState.PointWrap, null, null, mrtEffectPlayer, Matrix.Identity);
@@ -496,7 +496,7 @@ namespace Qwerty.Logic
 
             shadowEffect.Parameters["Projection"].SetValue(world);
             shadowEffect.Parameters["TextureHeight"].SetValue(shadowRoundTarget.Height);
-            shadowEffect.Parameters["LightPositions"].SetValue(lps);
+            shadowEffect.Parameters["LightPositions"].SetValue(lightPositions);
 
             spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.NonPremultiplied,
                 SamplerState.PointWrap, null, null, shadowEffect, Matrix.Identity);
@@ -511,20 +511,20 @@ namespace Qwerty.Logic
             mrtEffect.Parameters["World"].SetValue(Matrix.Identity);
             mrtEffect.Parameters["Projection"].SetValue(transform * shadowTransform);
 
-            BlendState additive = new BlendState();
-            additive.BlendFactor = new Color(1, 1, 1, 1);
-            additive.AlphaBlendFunction = BlendFunction.Min;
-            additive.AlphaDestinationBlend = Blend.One;
-            additive.AlphaSourceBlend = Blend.One;
-            additive.ColorBlendFunction = BlendFunction.Min;
-            additive.ColorDestinationBlend = Blend.One;
-            additive.ColorSourceBlend = Blend.One;
-            additive.ColorWriteChannels = ColorWriteChannels.All;
+            BlendState minimum = new BlendState();
+            minimum.BlendFactor = new Color(1, 1, 1, 1);
+            minimum.AlphaBlendFunction = BlendFunction.Min;
+            minimum.AlphaDestinationBlend = Blend.One;
+            minimum.AlphaSourceBlend = Blend.One;
+            minimum.ColorBlendFunction = BlendFunction.Min;
+            minimum.ColorDestinationBlend = Blend.One;
+            minimum.ColorSourceBlend = Blend.One;
+            minimum.ColorWriteChannels = ColorWriteChannels.All;
 
             spriteBatch.GraphicsDevice.SetRenderTarget(shadowMapTarget);
             spriteBatch.GraphicsDevice.Clear(Color.White);
 
-            spriteBatch.Begin(SpriteSortMode.Immediate, additive,
+            spriteBatch.Begin(SpriteSortMode.Immediate, minimum,
                 SamplerState.PointWrap, null, null, mrtEffect, Matrix.Identity);
 
             for (int i = 0; i < shadowRoundTarget.Height; i++)
@@ -567,8 +567,8 @@ namespace Qwerty.Logic
             combineEffect.Parameters["Projection"].SetValue(transform * world);
             combineEffect.Parameters["LightTexture"].SetValue(lightTarget);
             combineEffect.Parameters["ShadowMap"].SetValue(shadowMapTarget);
-            combineEffect.Parameters["LightPositions"].SetValue(lps);
-            combineEffect.Parameters["LightRadius"].SetValue(lights_rad);
+            combineEffect.Parameters["LightPositions"].SetValue(lightPositions);
+            combineEffect.Parameters["LightRadius"].SetValue(lightRadii);
 
             spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Opaque,
                 SamplerState.PointWrap, null, null, combineEffect, Matrix.Identity);
