@@ -112,11 +112,8 @@ namespace Qwerty.Logic
                         // If the kill is a hole, teleport to the pit
                         if (result[i] == CollisionType.Hole)
                         {
-                            int holeID = tileMap.holeID;
-                            Vector2 holeVec = new Vector2(holeID % tileMap.tilesWidth,
-                                holeID / tileMap.tilesWidth) * 32 + new Vector2(16);
-
-                            position = holeVec;
+                            position = new Vector2(tileMap.holeID % tileMap.tilesWidth,
+                                tileMap.holeID / tileMap.tilesWidth) * 32 + new Vector2(16);
 
                             tileMap.PlaySound(0);
                         }
@@ -164,7 +161,7 @@ namespace Qwerty.Logic
             {
                 for (int i = 0; i < tileMap.Players.Count; i++)
                 {
-                    if (!(tileMap.Players[i] == this))
+                    if (tileMap.Players[i] != this)
                     {
                         Vector2 diff = position - tileMap.Players[i].position;
                         if (diff.Length() < 36)

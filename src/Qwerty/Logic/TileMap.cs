@@ -235,7 +235,7 @@ namespace Qwerty.Logic
                     players.Add(new Player(info.Position, info.CommandMap, speeds, spriteAnimations, deathAnimations, otherAnimations, whitePixel));
                 else
                 {
-                    realPlayer = (new Player(info.Position, info.CommandMap, speeds, spriteAnimations, deathAnimations, otherAnimations, whitePixel));
+                    realPlayer = new Player(info.Position, info.CommandMap, speeds, spriteAnimations, deathAnimations, otherAnimations, whitePixel);
                     players.Add(realPlayer);
                 }
             }
@@ -421,7 +421,7 @@ namespace Qwerty.Logic
         {
             // Determine the matrix
             Matrix world = Matrix.CreateOrthographicOffCenter(0, spriteBatch.GraphicsDevice.Viewport.Width,
-                (float)spriteBatch.GraphicsDevice.Viewport.Height, 0, 0, 1);
+                spriteBatch.GraphicsDevice.Viewport.Height, 0, 0, 1);
 
             Matrix transform = Matrix.CreateTranslation(-0.5f, -0.5f, 0);
 
@@ -463,7 +463,7 @@ namespace Qwerty.Logic
                 for (int i = 0; i < tiles.GetLength(1); i++)
                 {
                     if (tiles[l, i] == -1) continue;
-                    position = new Vector2(i % tilesWidth, i / tilesWidth) * 32;
+                    position = new Vector2(i % tilesWidth, i / tilesWidth) * SpriteSize;
                     rectangle = new Rectangle((tiles[l, i] % (spriteAtlas.Width / SpriteSize)) * SpriteSize,
                         (tiles[l, i] / (spriteAtlas.Width / SpriteSize)) * SpriteSize, SpriteSize, SpriteSize);
                     spriteBatch.Draw(spriteAtlas, position, rectangle, Color.White, 0, Vector2.Zero, 1, SpriteEffects.None, 0);
